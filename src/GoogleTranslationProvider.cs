@@ -10,6 +10,7 @@ using System.Collections.Concurrent;
 using Google.Cloud.Translation.V2;
 using OptiLanguageMaster.Core.Interfaces;
 using OptiLanguageMaster.Core.Models;
+using TranslationResult = OptiLanguageMaster.Core.Models.TranslationResult;
 
 namespace OptiLanguageMaster.Providers.Providers;
 

@@ -180,7 +180,7 @@ public sealed class SmartlingTranslationProvider : ITranslationProvider
             // Send plain-text segments as one batch.
             var plainIdx = request.Segments
                 .Select((s, i) => (s, i))
-                .Where(x => x.s.ContentType == SegmentContentType.Plain)
+                .Where(x => x.s.ContentType == SegmentContentType.PlainText)
                 .Select(x => x.i)
                 .ToList();
 
