@@ -6,6 +6,7 @@
  * by position. HTML output is checked against the source structure and rejected on mismatch. Every
  * exception becomes a failure result, marked transient only when its message passes IsTransient.
  */
+using System.ClientModel;
 using System.Collections.Concurrent;
 using OpenAI;
 using OpenAI.Chat;
@@ -247,7 +248,12 @@ public sealed class OpenAiTranslationProvider : ITranslationProvider
         // stored and returned to every caller.
         return _clients.GetOrAdd(key, _ =>
         {
-            var openAiClient = new OpenAIClient(apiKey);
+            // OPENAI_BASE_URL, when set, replaces the SDK's default endpoint; the SDK does not
+            // read this variable itself.
+            var baseUrl = Environment.GetEnvironmentVariable("OPENAI_BASE_URL");
+            var openAiClient = string.IsNullOrEmpty(baseUrl)
+                ? new OpenAIClient(apiKey)
+                : new OpenAIClient(new ApiKeyCredential(apiKey), new OpenAIClientOptions { Endpoint = new Uri(baseUrl) });
             return openAiClient.GetChatClient(model);
         });
     }

@@ -21,7 +21,10 @@ namespace OptiLanguageMaster.Providers.Providers;
 
 public sealed class SmartlingTranslationProvider : ITranslationProvider
 {
-    private const string BaseUrl = "https://api.smartling.com";
+    // SMARTLING_BASE_URL, when set, takes the place of the real service's address, for example to
+    // reach the stand-in in stubs/.
+    private static readonly string BaseUrl =
+        Environment.GetEnvironmentVariable("SMARTLING_BASE_URL") ?? "https://api.smartling.com";
     private const string AuthPath = "/auth-api/v2/authenticate";
 
     /// <summary>
