@@ -152,13 +152,12 @@ public sealed class GoogleTranslationProvider : ITranslationProvider
     private TranslationClient GetOrCreateClient(ProviderCredentials credentials)
     {
         var apiKey = credentials.GetRequired("ApiKey");
-        // GOOGLE_TRANSLATE_BASE_URI, when set, points the client at another server, such as the
-        // stand-in in stubs/.
-        var baseUri = Environment.GetEnvironmentVariable("GOOGLE_TRANSLATE_BASE_URI");
         // The same key string maps to the same cached client, and a client is created only when
-        // the dictionary has no entry for that key.
-        return _clients.GetOrAdd(apiKey, key => string.IsNullOrEmpty(baseUri)
-            ? TranslationClient.CreateFromApiKey(key)
-            : new TranslationClientBuilder { ApiKey = key, BaseUri = baseUri }.Build());
+        // the dictionary has no entry for that key. GOOGLE_TRANSLATE_BASE_URI, when set, points a
+        // new client at another server, such as the stand-in in stubs/.
+        return _clients.GetOrAdd(apiKey, key =>
+            Environment.GetEnvironmentVariable("GOOGLE_TRANSLATE_BASE_URI") is { Length: > 0 } baseUri
+                ? new TranslationClientBuilder { ApiKey = key, BaseUri = baseUri }.Build()
+                : TranslationClient.CreateFromApiKey(key));
     }
 }

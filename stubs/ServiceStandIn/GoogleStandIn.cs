@@ -51,6 +51,11 @@ public static class GoogleStandIn
 
     private static object Error(int code, string message) => new
     {
-        error = new { code, message, errors = new[] { new { message, domain = "global", reason = "forbidden" } } }
+        error = new
+        {
+            code,
+            message,
+            errors = new[] { new { message, domain = "global", reason = code == 403 ? "forbidden" : "badRequest" } }
+        }
     };
 }
