@@ -1,15 +1,15 @@
 /*
- * Translates content segments through the ModernMT REST API using plain HttpClient GET requests,
- * with one cached client per API key that carries the key as a request header. TranslateAsync
- * sends all plain-text segments in one batched request. It then handles each HTML segment on its
- * own: it extracts the text nodes with HtmlSegmentStripper, translates them as a batch and
- * reinserts the results. Every API call goes through CallApiAsync, which builds the query string,
- * parses the JSON body and turns an error object into an exception. The endpoint comes from an
- * optional credential with a built-in default, and the language catalog is a fixed list.
+ * Translates content segments through the ModernMT REST API using plain HttpClient requests, POSTs
+ * that the service reads as GETs, with one cached client per API key that carries the key as a
+ * request header. TranslateAsync sends all plain-text segments in one batched request. It then
+ * handles each HTML segment on its own: it extracts the text nodes with HtmlSegmentStripper,
+ * translates them as a batch and reinserts the results. Every API call goes through CallApiAsync,
+ * which builds the JSON body, parses the JSON reply and turns an error object into an exception.
+ * The endpoint comes from an optional credential with a built-in default, and the language catalog
+ * is a fixed list.
  */
 using System.Collections.Concurrent;
 using System.Net.Http.Json;
-using System.Text;
 using System.Text.Json;
 using OptiLanguageMaster.Core.Enums;
 using OptiLanguageMaster.Core.Html;
@@ -185,7 +185,8 @@ public sealed class ModernMtTranslationProvider : ITranslationProvider
         }
         catch (HttpRequestException ex)
         {
-            // Connection-level failures from GetAsync are marked transient.
+            // Connection-level failures from SendAsync, and error objects that come with a
+            // rate-limit (429) or server-error (5xx) status, are marked transient.
             return TranslationResult.Failure(ProviderId, ex.Message, isTransient: true);
         }
         catch (TaskCanceledException ex) when (!ct.IsCancellationRequested)
@@ -227,7 +228,7 @@ public sealed class ModernMtTranslationProvider : ITranslationProvider
     }
 
     /// <summary>
-    /// Sends one GET request for a batch of texts and returns the translation strings in the order
+    /// Sends one request for a batch of texts and returns the translation strings in the order
     /// the response lists them.
     /// </summary>
     private static async Task<string[]> CallApiAsync(
@@ -239,29 +240,32 @@ public sealed class ModernMtTranslationProvider : ITranslationProvider
         string apiUrl,
         CancellationToken ct)
     {
-        // Use GET for simple batch translate (the API supports GET with query params)
-        var sb = new StringBuilder();
-        // Every value is percent-encoded, and each text becomes its own q parameter. For example,
-        // source en, target fr and texts ["a b", "c"] give source=en&target=fr&q=a%20b&q=c.
-        sb.Append($"source={Uri.EscapeDataString(source)}&target={Uri.EscapeDataString(target)}");
-        foreach (var text in texts)
-            sb.Append($"&q={Uri.EscapeDataString(text)}");
-        // A null, empty or whitespace context vector is left out of the query entirely.
+        // The API reads a POST with X-HTTP-Method-Override: GET as the GET translate call, taking
+        // its parameters from a JSON body, so a large batch is not bound by URL length limits.
+        // Each text is one element of q. For example, source en, target fr and texts ["a b", "c"]
+        // give {"source":"en","target":"fr","q":["a b","c"]}.
+        var body = new Dictionary<string, object> { ["source"] = source, ["target"] = target, ["q"] = texts };
+        // A null, empty or whitespace context vector is left out of the request entirely.
         if (!string.IsNullOrWhiteSpace(contextVector))
-            sb.Append($"&context_vector={Uri.EscapeDataString(contextVector)}");
+            body["context_vector"] = contextVector;
 
-        // The whole batch travels in the URL, so the URL grows with the total size of the texts.
-        using var response = await client.GetAsync(
-            $"{apiUrl}?{sb}", ct);
+        using var request = new HttpRequestMessage(HttpMethod.Post, apiUrl) { Content = JsonContent.Create(body) };
+        request.Headers.Add("X-HTTP-Method-Override", "GET");
+        using var response = await client.SendAsync(request, ct);
 
         // Parse the JSON response — ModernMT returns 200 with {"data":{"translation":...}}
         using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
         // The body is parsed whatever the HTTP status. An error member in the body is what turns a
-        // failed call into an InvalidOperationException carrying its type and message.
+        // failed call into an exception carrying its type and message: HttpRequestException, which
+        // TranslateAsync marks transient, with a 429 or 5xx status, else InvalidOperationException.
         var root = doc.RootElement;
         if (root.TryGetProperty("error", out var error))
-            throw new InvalidOperationException(
-                $"ModernMT error {error.GetProperty("type").GetString()}: {error.GetProperty("message").GetString()}");
+        {
+            var message = $"ModernMT error {error.GetProperty("type").GetString()}: {error.GetProperty("message").GetString()}";
+            if ((int)response.StatusCode is 429 or >= 500)
+                throw new HttpRequestException(message, null, response.StatusCode);
+            throw new InvalidOperationException(message);
+        }
 
         var data = root.GetProperty("data");
         // A single string is wrapped in a one-element array, so callers always get an array. A

@@ -127,12 +127,13 @@ public sealed class OpenAiTranslationProvider : ITranslationProvider
             "OpenAI: translating {Count} segment(s) {Src}→{Tgt} with model '{Model}'",
             request.Segments.Count, request.SourceLanguage, request.TargetLanguage, model);
 
-        var client = GetOrCreateChatClient(request.Credentials);
-
         var results = new List<string>(request.Segments.Count);
 
         try
         {
+            // Inside the try, so a missing API key ends as a failure result like any other error.
+            var client = GetOrCreateChatClient(request.Credentials);
+
             // Segments are sent sequentially; the first failing segment ends the loop, and
             // translations already gathered are discarded in favour of a failure result.
             foreach (var segment in request.Segments)

@@ -3,9 +3,9 @@
  * identifier and secret. TranslateAsync maps language codes to locales and gets a bearer token
  * from GetOrRefreshTokenAsync. It sends all plain-text segments in one batch, then handles each
  * HTML segment separately: extract its text spans, translate them, reinsert them into the markup.
- * Tokens sit in a per-instance cache keyed by user identifier and project, used by validation and
- * translation; a 401 from the translate call evicts the entry. Results are placed by segment
- * index, so output order matches input order across content types.
+ * Tokens sit in a per-instance cache keyed by user identifier, secret and project, used by
+ * validation and translation; a 401 from the translate call evicts the entry. Results are placed
+ * by segment index, so output order matches input order across content types.
  */
 using System.Collections.Concurrent;
 using System.Net;
@@ -229,9 +229,9 @@ public sealed class SmartlingTranslationProvider : ITranslationProvider
         }
         catch (HttpRequestException ex)
         {
-            // Only network-level failures land here. Non-success statuses other than 401 don't
-            // throw from SendAsync; they reach the JSON checks and end in the general catch as
-            // non-transient.
+            // Network-level failures land here, and so do rate-limit (429) and server-error (5xx)
+            // replies, which CallMtApiAsync throws as HttpRequestException so a retry can follow.
+            // Other non-success statuses except 401 end in the general catch as non-transient.
             return TranslationResult.Failure(ProviderId, ex.Message, isTransient: true);
         }
         catch (UnauthorizedAccessException ex)
@@ -264,7 +264,8 @@ public sealed class SmartlingTranslationProvider : ITranslationProvider
         if (_tokens.TryGetValue(key, out var cached) && cached.Expiry > DateTime.UtcNow.AddSeconds(30))
             return cached.Value;
 
-        // Read only on a cache miss; a cached token is returned without consulting the secret.
+        // Read only on a cache miss; the secret is part of the cache key, so a cached token is
+        // returned only for the secret it was issued for.
         var identifier = credentials.GetRequired("UserIdentifier");
         var secret     = credentials.GetRequired("UserSecret");
 
@@ -298,11 +299,11 @@ public sealed class SmartlingTranslationProvider : ITranslationProvider
     }
 
     /// <summary>
-    /// The key omits the secret: user U with project P gives "U|P", so credentials differing only
-    /// in secret share one token.
+    /// User U with secret S and project P gives "U|S|P", so a wrong secret never reuses the token
+    /// that the right one obtained.
     /// </summary>
     private static string CacheKey(ProviderCredentials c) =>
-        c.Get("UserIdentifier") + "|" + c.Get("ProjectId");
+        c.Get("UserIdentifier") + "|" + c.Get("UserSecret") + "|" + c.Get("ProjectId");
 
     // ── MT API call ───────────────────────────────────────────────────────────
 
@@ -338,8 +339,11 @@ public sealed class SmartlingTranslationProvider : ITranslationProvider
         var json = await response.Content.ReadAsStringAsync(ct);
         using var doc = JsonDocument.Parse(json);
 
-        // Any code other than "SUCCESS", including a JSON null, throws with the raw body attached.
+        // Any code other than "SUCCESS", including a JSON null, throws with the raw body attached;
+        // with a 429 or 5xx status as HttpRequestException, which TranslateAsync marks transient.
         var code = doc.RootElement.GetProperty("response").GetProperty("code").GetString();
+        if (code != "SUCCESS" && (int)response.StatusCode is 429 or >= 500)
+            throw new HttpRequestException($"Smartling MT error ({code}): {json}", null, response.StatusCode);
         if (code != "SUCCESS")
             throw new InvalidOperationException($"Smartling MT error ({code}): {json}");
 

@@ -2,7 +2,10 @@
  * The four outside-service providers as they are, against the stand-in: listing languages,
  * checking credentials, translating a mixed request, and the error paths their code maps.
  */
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging.Abstractions;
+using OptiLanguageMaster.Core.Enums;
 using OptiLanguageMaster.Core.Interfaces;
 using OptiLanguageMaster.Core.Models;
 using OptiLanguageMaster.Providers.Providers;
@@ -52,9 +55,10 @@ public sealed class StandInProviderTests(StandInFixture standIn) : IClassFixture
     [MemberData(nameof(ProviderIds))]
     public async Task ValidatesRightCredentialsAndRefusesWrongOnes(string id)
     {
-        // A fresh provider for each, since Smartling reuses a cached token whatever the secret.
-        Assert.True((await Provider(id).ValidateCredentialsAsync(Credentials(id), default)).IsValid);
-        Assert.False((await Provider(id).ValidateCredentialsAsync(Credentials(id, "wrong"), default)).IsValid);
+        // One provider for both, so a token cached for the right secret must not pass the wrong one.
+        var provider = Provider(id);
+        Assert.True((await provider.ValidateCredentialsAsync(Credentials(id), default)).IsValid);
+        Assert.False((await provider.ValidateCredentialsAsync(Credentials(id, "wrong"), default)).IsValid);
     }
 
     [Theory]
@@ -89,6 +93,40 @@ public sealed class StandInProviderTests(StandInFixture standIn) : IClassFixture
 
         Assert.False(result.IsSuccess);
         Assert.Contains("Invalid API key.", result.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task ModernMtTranslatesTextTooLongForAUrl()
+    {
+        var text = string.Concat(Enumerable.Repeat("word ", 3000));
+        var request = new TranslationRequest
+        {
+            Segments = [new TranslationSegment { Content = text, ContentType = SegmentContentType.PlainText }],
+            SourceLanguage = "en",
+            TargetLanguage = "fr",
+            Credentials = Credentials("modernmt")
+        };
+
+        var result = await Provider("modernmt").TranslateAsync(request, default);
+
+        Assert.True(result.IsSuccess, result.ErrorMessage);
+        Assert.Equal([$"[fr] {text}"], result.Translations);
+    }
+
+    [Fact]
+    public async Task ModernMtRateLimitErrorObjectGivesTransientFailure()
+    {
+        // A one-route server of the test's own, since the stand-in never answers 429.
+        await using var busy = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        busy.Map("/translate", () => Results.Json(
+            new { status = 429, error = new { type = "TooManyRequestsException", message = "Slow down." } }, statusCode: 429));
+        await busy.StartAsync();
+        var credentials = Credentials("modernmt");
+        credentials.Values["Endpoint"] = $"{busy.Urls.Single()}/translate";
+
+        var result = await Provider("modernmt").TranslateAsync(MixedRequest.Create(credentials), default);
+
+        Assert.Equal((false, true), (result.IsSuccess, result.IsTransient));
     }
 
     [Theory]
