@@ -225,7 +225,7 @@ public sealed class SmartlingTranslationProvider : ITranslationProvider
                 results[i] = await HtmlSegmentStripper.ReinsertAsync(html, translated);
             }
 
-            return TranslationResult.Success(ProviderId, [.. results]);
+            return TranslationResult.Success(ProviderId, results);
         }
         catch (HttpRequestException ex)
         {
