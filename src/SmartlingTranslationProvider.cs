@@ -342,10 +342,13 @@ public sealed class SmartlingTranslationProvider : ITranslationProvider
         // Any code other than "SUCCESS", including a JSON null, throws with the raw body attached;
         // with a 429 or 5xx status as HttpRequestException, which TranslateAsync marks transient.
         var code = doc.RootElement.GetProperty("response").GetProperty("code").GetString();
-        if (code != "SUCCESS" && (int)response.StatusCode is 429 or >= 500)
-            throw new HttpRequestException($"Smartling MT error ({code}): {json}", null, response.StatusCode);
         if (code != "SUCCESS")
-            throw new InvalidOperationException($"Smartling MT error ({code}): {json}");
+        {
+            var message = $"Smartling MT error ({code}): {json}";
+            if ((int)response.StatusCode is 429 or >= 500)
+                throw new HttpRequestException(message, null, response.StatusCode);
+            throw new InvalidOperationException(message);
+        }
 
         var results = doc.RootElement.GetProperty("response").GetProperty("data")
                          .GetProperty("results");
